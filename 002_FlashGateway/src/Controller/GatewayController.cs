@@ -36,7 +36,9 @@ namespace FlashGateway.Controller
 		{
 			lock (application)
 			{
-				Log = new Logger(application.Context);
+				// one Logger for all application instances: a second one cannot open the log file
+				if (Log == null)
+					Log = new Logger(application.Context);
 					
 				application.Context.Application["SerializationFilter"] 
 					= new SerializationFilter();
