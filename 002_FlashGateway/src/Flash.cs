@@ -164,7 +164,7 @@ namespace FlashGateway
 		/// <returns>Absolute path</returns>
 		public String MapPath(String path)
 		{
-			return Context.Request.MapPath(CorrectPath(path));
+			return Context.Request.MapPath(CorrectPath(path).Replace("\\", "/"));
 		}
 
 		/// <summary>
@@ -181,7 +181,7 @@ namespace FlashGateway
 							   bool   allowCrossApp) 
 		{
 			return Context.Request.MapPath(
-								CorrectPath(path), 
+								CorrectPath(path).Replace("\\", "/"), 
 								baseVirtualDir, 
 								allowCrossApp);
 		}
