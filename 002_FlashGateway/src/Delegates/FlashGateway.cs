@@ -981,7 +981,8 @@ namespace FlashGateway.Delegates
 
 				String selfCodeBase = System.Reflection.Assembly.GetCallingAssembly().CodeBase;
 				if(selfCodeBase.StartsWith("file:///"))
-					selfCodeBase=selfCodeBase.Substring(8);
+					// keep the leading '/' of an absolute path where there is no drive letter
+					selfCodeBase=selfCodeBase.Substring(Path.DirectorySeparatorChar == '/' ? 7 : 8);
 				String path = selfCodeBase.Substring(0, selfCodeBase.LastIndexOf("/"));
 
 				String serviceURL = flashContext.GetCurrentServiceName();
