@@ -56,7 +56,7 @@ namespace FlashGateway.IO
 					value = null;
 					break;
 				case 12: // long string
-					value = ReadString();
+					value = ReadLongString();
 					break;
 				case 10: // array
 					value = ReadArrayValue();
