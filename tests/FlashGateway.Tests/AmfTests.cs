@@ -62,10 +62,7 @@ namespace FlashGateway.Tests
 			message.AddBody(new MessageBody("svc.one", "/1", new ArrayList { "text", 2.5, true, null }));
 			message.AddBody(new MessageBody("svc.two", "/2", anonymous));
 
-			MemoryStream ms = new MemoryStream();
-			new MessageSerializer(ms).WriteMessage(message);
-			ms.Position = 0;
-			ActionMessage read = new MessageDeserializer(ms).readMessage();
+			ActionMessage read = new MessageDeserializer(new MemoryStream(Site.Amf(message))).readMessage();
 
 			Assert.Equal(3, read.Version);
 			Assert.Equal("Credentials", read.GetHeader(0).Name);

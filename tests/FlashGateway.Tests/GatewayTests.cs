@@ -76,9 +76,7 @@ namespace FlashGateway.Tests
 		{
 			ActionMessage request = Request("ExampleWebService.GetMessage");
 			Assert.Equal("/1/onResult", m_site.Call(request).GetBody(0).TargetURI);
-			MemoryStream body = new MemoryStream();
-			new MessageSerializer(body).WriteMessage(request);
-			string denied = m_site.Send("POST", "application/x-amf", body.ToArray(), "127.0.0.2");
+			string denied = m_site.Send("POST", "application/x-amf", Site.Amf(request), "127.0.0.2");
 			Assert.StartsWith("HTTP/1.1 200", denied);
 			Assert.EndsWith("\r\n\r\n", denied);
 		}

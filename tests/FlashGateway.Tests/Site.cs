@@ -75,12 +75,17 @@ namespace FlashGateway.Tests
 			}
 		}
 
-		/// <summary>Posts an AMF message to the gateway and reads the answer.</summary>
-		public ActionMessage Call(ActionMessage request, string from = "127.0.0.1")
+		public static byte[] Amf(ActionMessage message)
 		{
 			MemoryStream body = new MemoryStream();
-			new MessageSerializer(body).WriteMessage(request);
-			string answer = Send("POST", "application/x-amf", body.ToArray(), from);
+			new MessageSerializer(body).WriteMessage(message);
+			return body.ToArray();
+		}
+
+		/// <summary>Posts an AMF message to the gateway and reads the answer.</summary>
+		public ActionMessage Call(ActionMessage request)
+		{
+			string answer = Send("POST", "application/x-amf", Amf(request));
 			Assert.StartsWith("HTTP/1.1 200", answer);
 			byte[] amf = Encoding.GetEncoding("iso-8859-1").GetBytes(answer.Substring(answer.IndexOf("\r\n\r\n") + 4));
 			return new MessageDeserializer(new MemoryStream(amf)).readMessage();
