@@ -108,6 +108,9 @@ namespace FlashGateway.Tests
 		{
 			Process.Start("kill", "-TERM " + m_process.Id).WaitForExit();
 			m_process.WaitForExit(30000);
+			File.Delete(Web("bin/ExampleWebService.dll"));
+			File.Delete(Web("bin/ExampleWebService.cs"));
+			Directory.Delete(Web("t"), true);
 		}
 	}
 
