@@ -164,7 +164,7 @@ namespace FlashGateway
 		/// <returns>Absolute path</returns>
 		public String MapPath(String path)
 		{
-			return Context.Request.MapPath(CorrectPath(path).Replace("\\", "/"));
+			return Context.Request.MapPath(CorrectPath(path));
 		}
 
 		/// <summary>
@@ -181,7 +181,7 @@ namespace FlashGateway
 							   bool   allowCrossApp) 
 		{
 			return Context.Request.MapPath(
-								CorrectPath(path).Replace("\\", "/"), 
+								CorrectPath(path), 
 								baseVirtualDir, 
 								allowCrossApp);
 		}
@@ -243,6 +243,9 @@ namespace FlashGateway
             }
             // On any failure the path comes back with whatever changes were made before the
             // exception.
+            // Request.MapPath takes '/' separators on every platform.
+            if (path != null)
+                path = path.Replace("\\", "/");
             return path;
 		}
 
