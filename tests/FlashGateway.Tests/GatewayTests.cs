@@ -145,6 +145,13 @@ namespace FlashGateway.Tests
 			Assert.Equal("/1/onResult", message.TargetURI);
 			Assert.Equal(Message, message.Data);
 			Assert.Equal(true, m_site.Call(wsdl + ".VerifyCreditCard", "1234-5678-90").GetBody(0).Data);
+
+			// only web addresses are fetched, not a WSDL named by a file address
+			File.WriteAllText(m_site.Web("t/Example.wsdl"), m_site.Send("GET", null, null, "127.0.0.1", "/ExampleWebService.asmx?wsdl").Split(new[] { "\r\n\r\n" }, 2, StringSplitOptions.None)[1]);
+			string file = "file://" + m_site.Web("t/Example.wsdl");
+			MessageBody refused = m_site.Call(file + ".GetMessage").GetBody(0);
+			Assert.Equal("/1/onStatus", refused.TargetURI);
+			Assert.Equal(Site.Text("NoSuchService", file, "GetMessage"), ((IDictionary)refused.Data)["description"]);
 		}
 	}
 }

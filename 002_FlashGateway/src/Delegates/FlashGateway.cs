@@ -1142,21 +1142,24 @@ namespace FlashGateway.Delegates
 		private XmlDocument getWSDL(String url)
 		{
 			XmlDocument wd = null;
+			Uri uri;
 
-			if (url!=null)
+			// only a web address is fetched, not a file or another scheme
+			if (url!=null && Uri.TryCreate(url, UriKind.Absolute, out uri) && (uri.Scheme==Uri.UriSchemeHttp || uri.Scheme==Uri.UriSchemeHttps))
 			{
 				try
 				{
-					WebClient webClient = new WebClient();
-					Stream stream = webClient.OpenRead(url);
-					StreamReader streamReader = new StreamReader(stream);
-					String xmlText = streamReader.ReadToEnd();
-					stream.Close();
+					using (WebClient webClient = new WebClient())
+					using (Stream stream = webClient.OpenRead(url))
+					{
+						StreamReader streamReader = new StreamReader(stream);
+						String xmlText = streamReader.ReadToEnd();
+						stream.Close();
 
-					wd = new XmlDocument();
-					wd.XmlResolver = null;
-					wd.LoadXml(xmlText);
-
+						wd = new XmlDocument();
+						wd.XmlResolver = null;
+						wd.LoadXml(xmlText);
+					}
 				}
 				catch(Exception)
 				{
