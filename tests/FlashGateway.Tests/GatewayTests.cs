@@ -146,6 +146,9 @@ namespace FlashGateway.Tests
 			Assert.Equal(Message, message.Data);
 			Assert.Equal(true, m_site.Call(wsdl + ".VerifyCreditCard", "1234-5678-90").GetBody(0).Data);
 
+			// another address whose WSDL declares the same service name gets its own proxy
+			Assert.Equal("other", m_site.Call("http://127.0.0.1:" + m_site.Port + "/t/Other.asmx?wsdl.GetMessage").GetBody(0).Data);
+
 			// only web addresses are fetched, not a WSDL named by a file address
 			File.WriteAllText(m_site.Web("t/Example.wsdl"), m_site.Send("GET", null, null, "127.0.0.1", "/ExampleWebService.asmx?wsdl").Split(new[] { "\r\n\r\n" }, 2, StringSplitOptions.None)[1]);
 			string file = "file://" + m_site.Web("t/Example.wsdl");

@@ -24,9 +24,9 @@ namespace FlashGateway.Tests
 			while (!File.Exists(Path.Combine(Root, "start.sh")))
 				Root = Path.GetDirectoryName(Root.TrimEnd('/'));
 			Directory.CreateDirectory(Web("t"));
-			File.Copy(Path.Combine(Root, "tests/FlashGateway.Tests/MapPath.aspx"), Web("t/MapPath.aspx"), true);
-			File.Delete(Web("bin/ExampleWebService.dll"));
-			File.Delete(Web("bin/ExampleWebService.cs"));
+			foreach (string page in new[] { "MapPath.aspx", "Other.asmx" })
+				File.Copy(Path.Combine(Root, "tests/FlashGateway.Tests", page), Web("t/" + page), true);
+			DeleteProxies();
 
 			TcpListener free = new TcpListener(IPAddress.Loopback, 0);
 			free.Start();
@@ -108,9 +108,15 @@ namespace FlashGateway.Tests
 		{
 			Process.Start("kill", "-TERM " + m_process.Id).WaitForExit();
 			m_process.WaitForExit(30000);
-			File.Delete(Web("bin/ExampleWebService.dll"));
-			File.Delete(Web("bin/ExampleWebService.cs"));
+			DeleteProxies();
 			Directory.Delete(Web("t"), true);
+		}
+
+		/// <summary>Deletes the web service proxies that the gateway made in bin/.</summary>
+		private void DeleteProxies()
+		{
+			foreach (string proxy in Directory.GetFiles(Web("bin"), "ExampleWebService*"))
+				File.Delete(proxy);
 		}
 	}
 

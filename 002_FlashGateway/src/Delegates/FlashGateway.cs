@@ -1001,9 +1001,13 @@ namespace FlashGateway.Delegates
 					throw new ApplicationException(resourceManager.GetString("WSProxyError",System.Threading.Thread.CurrentThread.CurrentUICulture));
 				}
 
+				// the proxy's files are named by the service and a hash of its address, so that two
+				// addresses whose WSDLs declare the same service name each get their own proxy
+				String proxyName = serviceName + "_" + BitConverter.ToString(System.Security.Cryptography.SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(serviceURL))).Replace("-", "");
+
 				try
 				{
-					myLibrary = Assembly.LoadFrom(path + "/" + serviceName + ".dll");
+					myLibrary = Assembly.LoadFrom(path + "/" + proxyName + ".dll");
 				}
 				catch(Exception)
 				{
@@ -1026,7 +1030,7 @@ namespace FlashGateway.Delegates
 					process.StartInfo.FileName  = "wsdl.exe";
 					process.StartInfo.CreateNoWindow = true;
 					process.StartInfo.UseShellExecute = false;
-					process.StartInfo.Arguments = "/nologo /o:" + serviceName + ".cs \"" + serviceUri.AbsoluteUri + "\"";
+					process.StartInfo.Arguments = "/nologo /o:" + proxyName + ".cs \"" + serviceUri.AbsoluteUri + "\"";
 					try
 					{
 						process.Start();
@@ -1049,19 +1053,21 @@ namespace FlashGateway.Delegates
 
 					// wait not more than 30 secs, porcess should return sooner
 					process.WaitForExit(30000);
+					process.Close();
 
 					Process process2 = new Process();
 					process2.StartInfo.WorkingDirectory = path;
 					process2.StartInfo.FileName  = "csc.exe";
 					process2.StartInfo.CreateNoWindow = true;
 					process2.StartInfo.UseShellExecute = false;
-					process2.StartInfo.Arguments = "/out:" + serviceName + ".dll /t:library " + serviceName + ".cs";
+					process2.StartInfo.Arguments = "/out:" + proxyName + ".dll /t:library " + proxyName + ".cs";
 					
 					process2.Start();
 					process2.WaitForExit(30000);
+					process2.Close();
 					// done
 
-					myLibrary = Assembly.LoadFrom(path + "/" + serviceName + ".dll");
+					myLibrary = Assembly.LoadFrom(path + "/" + proxyName + ".dll");
 				}
 
 				Object userObj = myLibrary.CreateInstance(serviceName, true);
