@@ -17,6 +17,7 @@ namespace FlashGateway.Tests
 	{
 		public string Name;
 		public double Age;
+		public int Rank;
 	}
 
 	public class Service
@@ -30,6 +31,10 @@ namespace FlashGateway.Tests
 		public int Count(object[] items) { return items.Length; }
 		public string Pick(int v) { return "int"; }
 		public string Pick(double v) { return "double"; }
+		public string Kind(object o) { return o.GetType().Name; }
+		public int Size(IDictionary d) { return d.Count; }
+		public int RankOf(Person p) { return p.Rank; }
+		public string Name { get { return "service"; } }
 	}
 
 	public class RuleTests
@@ -56,6 +61,10 @@ namespace FlashGateway.Tests
 			aso["Age"] = 30.0;
 			aso["Unknown"] = "skipped";
 			Assert.Equal("Ann 30", Invoke("Describe", aso));
+			aso["Rank"] = 3.0;
+			Assert.Equal(3, Invoke("RankOf", aso));
+			Assert.Equal("String", Invoke("Kind", "s"));
+			Assert.Equal(4, Invoke("Size", aso));
 			Assert.Equal(2, Invoke("Count", new ArrayList { 1.0, "b" }));
 			Assert.Null(typeof(Service).GetMethod("Describe", BindingFlags.Instance | BindingFlags.Public, new AMFBinder(), new[] { typeof(string) }, null));
 		}
@@ -69,6 +78,10 @@ namespace FlashGateway.Tests
 			MethodInfo[] picks = typeof(Service).GetMethods().Where(m => m.Name == "Pick").ToArray();
 			Assert.Same(picks[0], new AMFBinder().SelectMethod(BindingFlags.Default, picks, new[] { typeof(double) }, null));
 			Assert.Same(picks[1], new AMFBinder().SelectMethod(BindingFlags.Default, picks.Reverse().ToArray(), new[] { typeof(double) }, null));
+
+			PropertyInfo[] names = { typeof(Service).GetProperty("Name") };
+			Assert.Same(names[0], new AMFBinder().SelectProperty(BindingFlags.Default, names, typeof(string), Type.EmptyTypes, null));
+			Assert.Same(names[0], new AMFBinder().SelectProperty(BindingFlags.Default, names, null, Type.EmptyTypes, null));
 		}
 
 		private static ActionContext Context(object data, params string[] targets)

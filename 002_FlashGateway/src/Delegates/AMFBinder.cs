@@ -165,9 +165,10 @@ namespace FlashGateway.Delegates
 					try {
 						// Only public instance fields are filled; when a key has no such field,
 						// GetField returns null and the SetValue call throws into the empty catch,
-						// so that key is skipped.
+						// so that key is skipped. A value not already of the field's type is
+						// converted as a parameter's value is.
 						System.Reflection.FieldInfo info = myChangeType.GetField(de.Key.ToString(),System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public);
-						info.SetValue(result,de.Value);
+						info.SetValue(result, de.Value == null || info.FieldType.IsInstanceOfType(de.Value) ? de.Value : ChangeType(de.Value, info.FieldType, null));
 					}
 					catch (Exception) {
 						// No matching public instance member, so this property could not be mapped.
@@ -239,7 +240,7 @@ namespace FlashGateway.Delegates
 						break;
 				}
 				if (argsMatched==indexes.Length) {
-					if (CanConvertFrom(returnType, match[i].GetType()))
+					if (returnType == null || CanConvertFrom(returnType, match[i].PropertyType))
 						return match[i];
 				}
 			}
@@ -248,7 +249,7 @@ namespace FlashGateway.Delegates
 
 		/// <summary>
 		/// Widening rules for client data: the client sends every number as a double, so a double
-		/// may bind to any numeric primitive or to decimal.
+		/// may bind to any numeric primitive or to decimal. Any value binds to a type it is assignable to.
 		/// </summary>
 		private bool CanConvertFrom(Type type1, Type type2) 
 		{
@@ -256,7 +257,7 @@ namespace FlashGateway.Delegates
 			if(type1.Equals(Type.GetType("FlashGateway.Delegates.NullType"))){
 				return true;
 			}
-			if(type1.Equals(type2)) {
+			if(type1.Equals(type2) || type2.IsAssignableFrom(type1)) {
 				return true;
 			}
 			if(type1.IsPrimitive && type2.IsPrimitive) 
