@@ -155,6 +155,17 @@ namespace FlashGateway.Tests
 			Assert.Single(all.Cast<IDictionary>(), e => "OVER_EVENT_LIMIT".Equals(e["Message"]));
 			IDictionary call = all.Cast<IDictionary>().First(e => "AmfMethodCall".Equals(e["EventType"]));
 			Assert.Equal(new ArrayList { 1, 2, "OVER_ARRAY_LIMIT" }, call["Parameters"]);
+
+			// a dictionary or array that holds itself is cleaned into a copy that holds itself
+			Hashtable loop = new Hashtable();
+			object[] array = new object[1];
+			loop["self"] = loop;
+			loop["array"] = array;
+			array[0] = array;
+			events = Debug(Context(loop, "a.b"), header);
+			IDictionary cleaned = (IDictionary)events.SelectMany(e => e.Cast<IDictionary>()).First(e => "AmfMethodCall".Equals(e["EventType"]))["Parameters"];
+			Assert.Same(cleaned, cleaned["self"]);
+			Assert.Same(cleaned["array"], ((IList)cleaned["array"])[0]);
 		}
 
 		[Fact]

@@ -293,7 +293,8 @@ namespace FlashGateway.Debug
 						error["ERROR_CLEANING_OBJECT"] = e;
 						result = error;
 					}
-					// This is to handle "loops" in the object graph
+					// This is to handle "loops" in the object graph: a dictionary, array or collection
+					// registers its copy before its items are cleaned, so an item that refers back finds it
 					if (result != obj) m_CleanReferences[obj] = result;
 				}
 			}
@@ -303,8 +304,9 @@ namespace FlashGateway.Debug
 		private Object CleanObjectArray(Object[] values) 
 		{
 			ArrayList list = new ArrayList();
+			m_CleanReferences[values] = list;
 			for (int i=0;i<values.Length && i < MaxArray;i++) list.Add(CleanObject(values[i]));
-			if (list.Count == MaxArray) list.Add("OVER_ARRAY_LIMIT");
+			if (values.Length > MaxArray) list.Add("OVER_ARRAY_LIMIT");
 			return list;
 		}
     
@@ -333,6 +335,7 @@ namespace FlashGateway.Debug
 		private Object CleanDictionary(IDictionary m) 
 		{
 			Hashtable result = new Hashtable();
+			m_CleanReferences[m] = result;
 			foreach (DictionaryEntry entry in m) 
 				result[entry.Key] = CleanObject(m[entry.Key]);
 			return result;
@@ -341,14 +344,15 @@ namespace FlashGateway.Debug
 		private Object CleanCollection(CollectionBase coll) 
 		{
 			ArrayList list = new ArrayList();
+			m_CleanReferences[coll] = list;
 			int i = 0;
 			foreach (Object obj in coll) 
 			{
 				i++;
-				if (i == MaxArray) break;
+				if (i > MaxArray) break;
 				list.Add(CleanObject(obj));
 			}
-			if (i == MaxArray) list.Add("OVER_ARRAY_LIMIT");
+			if (i > MaxArray) list.Add("OVER_ARRAY_LIMIT");
 			return list;
 		}
 	}
