@@ -92,6 +92,9 @@ namespace FlashGateway.Action
 		{
 			String targetUri = GetCurrentRequestBody().TargetURI;
 			int index = targetUri.LastIndexOf(".");
+			// a target without a '.' names no service
+			if (index < 0)
+				return null;
 			return targetUri.Substring(0, index);
 		}
 

@@ -25,6 +25,9 @@ namespace FlashGateway.Controller
 	{
 		public static Logger Log;
 
+		// the number of module instances that share Log
+		private static int Instances = 0;
+
 		// -----------------------------------------------------------
 		// Module Methods
 		// -----------------------------------------------------------
@@ -34,11 +37,12 @@ namespace FlashGateway.Controller
 		/// </summary>
 		public void Init(HttpApplication application) 
 		{
-			lock (application)
+			lock (typeof(GatewayController))
 			{
 				// one Logger for all application instances: a second one cannot open the log file
 				if (Log == null)
 					Log = new Logger(application.Context);
+				Instances++;
 					
 				application.Context.Application["SerializationFilter"] 
 					= new SerializationFilter();
@@ -60,7 +64,15 @@ namespace FlashGateway.Controller
 		/// </summary>
 		public void Dispose() 
 		{
-			Log.Dispose();
+			// the last instance closes the shared Logger; a later Init opens it again
+			lock (typeof(GatewayController))
+			{
+				if (--Instances == 0)
+				{
+					Log.Dispose();
+					Log = null;
+				}
+			}
 		}
 
 		// -----------------------------------------------------------

@@ -879,9 +879,13 @@ namespace FlashGateway.Delegates
 			{
 				userObj = myLibrary.CreateInstance(action.GetCurrentServiceName(), true);
 			}
-			catch(Exception)
+			catch(Exception e)
 			{
-				userObj = null;
+				// a service that cannot be created is an error, not an empty result: expose the
+				// constructor's own exception, as for the call below
+				if (e.InnerException!=null)
+					throw e.InnerException;
+				throw;
 			}
 
 			if (userObj != null)
