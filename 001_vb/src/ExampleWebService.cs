@@ -42,7 +42,7 @@ public class ExampleWebService : System.Web.Services.WebService
 			// Check for odd sequence
 			System.Array cNum = cardNumber.ToCharArray();
 			for (int i = 0; i <= cNum.Length - 1; i++) {
-				if (cNum.GetValue(i).ToString() == "7" && cNum.GetValue(i).ToString() == "-") {
+				if (cNum.GetValue(i).ToString() == "7" && i < cNum.Length - 1 && cNum.GetValue(i + 1).ToString() == "-") {
 					result = false;
 					break;
 				}

@@ -42,47 +42,53 @@ namespace samples.ado.vb
 		{        
 			// Set up data and data binding
 			GetConnection();
+			try
+			{
             
-			// DataGrid binding
-			string sqlDefault = "SELECT ContactName, City, Phone, Country FROM Customers";
+				// DataGrid binding
+				string sqlDefault = "SELECT ContactName, City, Phone, Country FROM Customers";
             
-			// The grid query has no filter and always runs, whatever parameters Flash sends.
-			OleDbDataAdapter myCommandDefault = new OleDbDataAdapter(sqlDefault, sqlConnection);
+				// The grid query has no filter and always runs, whatever parameters Flash sends.
+				OleDbDataAdapter myCommandDefault = new OleDbDataAdapter(sqlDefault, sqlConnection);
             
-			DataSet myDataSetDefault = new DataSet();
-			myCommandDefault.Fill(myDataSetDefault,"Customers");
-			this.CustomerDataGrid.DataSource = myDataSetDefault.Tables["Customers"];
-			this.CustomerDataGrid.DataBind();
+				DataSet myDataSetDefault = new DataSet();
+				myCommandDefault.Fill(myDataSetDefault,"Customers");
+				this.CustomerDataGrid.DataSource = myDataSetDefault.Tables["Customers"];
+				this.CustomerDataGrid.DataBind();
 
-			// Flash Binding
-			DataSet myDataSet = new DataSet();
+				// Flash Binding
+				DataSet myDataSet = new DataSet();
 
-			string sqlQuery;
-			string myCountry = null;
+				string sqlQuery;
+				string myCountry = null;
 
-			// Sample Paramater
-			if (Flash.Params.Count == 0) {
-				sqlQuery = "SELECT DISTINCT Country FROM Customers ORDER BY Country ASC";
+				// Sample Paramater
+				if (Flash.Params.Count == 0) {
+					sqlQuery = "SELECT DISTINCT Country FROM Customers ORDER BY Country ASC";
+				}
+				else {
+					myCountry = Flash.Params[0].ToString();
+					sqlQuery = "SELECT ContactName, City, Phone FROM Customers WHERE Country = ?";
+				}
+
+				OleDbDataAdapter myCommand = new OleDbDataAdapter(sqlQuery, sqlConnection);
+				if (myCountry != null) {
+					// OLE DB binds ? placeholders by position, so the name given here does not matter
+					// and only the order counts.
+					myCommand.SelectCommand.Parameters.AddWithValue("?", myCountry);
+				}
+				// Fill opens a closed connection itself and returns it to its prior state afterwards.
+				myCommand.Fill(myDataSet,"Customers");
+            
+				// Bind Data From dataset tables
+				Flash.DataSource = myDataSet.Tables["Customers"];
+				Flash.DataBind();         
 			}
-			else {
-				myCountry = Flash.Params[0].ToString();
-				sqlQuery = "SELECT ContactName, City, Phone FROM Customers WHERE Country = ?";
+			finally
+			{
+				// closed whether or not a step above throws
+				sqlConnection.Close();
 			}
-
-			OleDbDataAdapter myCommand = new OleDbDataAdapter(sqlQuery, sqlConnection);
-			if (myCountry != null) {
-				// OLE DB binds ? placeholders by position, so the name given here does not matter
-				// and only the order counts.
-				myCommand.SelectCommand.Parameters.AddWithValue("?", myCountry);
-			}
-			// Fill opens a closed connection itself and returns it to its prior state afterwards.
-			myCommand.Fill(myDataSet,"Customers");
-            
-			// Bind Data From dataset tables
-			Flash.DataSource = myDataSet.Tables["Customers"];
-			Flash.DataBind();         
-			// Close is reached only when no earlier step throws.
-			sqlConnection.Close();
 		}
 		private void GetConnection()
 		{
