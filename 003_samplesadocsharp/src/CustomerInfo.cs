@@ -28,40 +28,45 @@ namespace samples.ado.csharp
 
 				// Demonstrate Returning Resultset via HTML
 				GetConnection();
-
-				String sSql = "SELECT ContactName, City, Phone, Country FROM Customers";
-				OleDbDataAdapter da = new OleDbDataAdapter(sSql, sqlConnection);
-				DataSet ds = new DataSet();
-				da.Fill(ds, "Customers");
-
-				CustomerDataGrid.DataSource = ds.Tables[0];
-				CustomerDataGrid.DataBind();
-
-				// Demonstrate Returning Resultset to Flash
-			
-				DataSet ds2 = new DataSet();
-				String sCountry = null;
-				
-				// With no arguments from Flash, the sorted country list is returned; otherwise the
-				// first argument is the country filter.
-				if(Flash.Params.Count == 0) sSql = "SELECT DISTINCT Country FROM Customers ORDER BY Country ASC";
-				else 
+				try
 				{
-					sCountry = Flash.Params[0].ToString();
-					sSql = "SELECT ContactName, City, Phone FROM Customers WHERE Country = ?";
+
+					String sSql = "SELECT ContactName, City, Phone, Country FROM Customers";
+					OleDbDataAdapter da = new OleDbDataAdapter(sSql, sqlConnection);
+					DataSet ds = new DataSet();
+					da.Fill(ds, "Customers");
+
+					CustomerDataGrid.DataSource = ds.Tables[0];
+					CustomerDataGrid.DataBind();
+
+					// Demonstrate Returning Resultset to Flash
+			
+					DataSet ds2 = new DataSet();
+					String sCountry = null;
+				
+					// With no arguments from Flash, the sorted country list is returned; otherwise the
+					// first argument is the country filter.
+					if(Flash.Params.Count == 0) sSql = "SELECT DISTINCT Country FROM Customers ORDER BY Country ASC";
+					else 
+					{
+						sCountry = Flash.Params[0].ToString();
+						sSql = "SELECT ContactName, City, Phone FROM Customers WHERE Country = ?";
+					}
+
+					da = new OleDbDataAdapter(sSql, sqlConnection);
+					// OLE DB binds "?" markers by position, not name; the country-list query has no
+					// marker, so nothing is added for it.
+					if(sCountry != null) da.SelectCommand.Parameters.AddWithValue("Country", sCountry);
+					da.Fill(ds2,"Customers");
+					Flash.DataSource = ds2.Tables["Customers"];
+					Flash.DataBind();
 				}
-
-				da = new OleDbDataAdapter(sSql, sqlConnection);
-				// OLE DB binds "?" markers by position, not name; the country-list query has no
-				// marker, so nothing is added for it.
-				if(sCountry != null) da.SelectCommand.Parameters.AddWithValue("Country", sCountry);
-				da.Fill(ds2,"Customers");
-				Flash.DataSource = ds2.Tables["Customers"];
-				Flash.DataBind();
-
-				// Fill leaves an already open connection open, so both queries share it and it is
-				// closed here.
-				sqlConnection.Close();
+				finally
+				{
+					// Fill leaves an already open connection open, so both queries share it and it is
+					// closed here, whether or not a step above throws.
+					sqlConnection.Close();
+				}
 			
 		}
 
