@@ -58,7 +58,7 @@ namespace FlashGateway
 					//Retrieve settings from Property Manager
 					PropertyManager pm = new PropertyManager(context);
 					Hashtable settings = pm.getSettings();
-					object flvLogLevel = settings["Log Level"];
+					object logLevel = settings["Log Level"];
 					object logFileSize = settings["Log File Size"];
 					if (logFileSize!=null)
 					{
@@ -66,8 +66,8 @@ namespace FlashGateway
 						if (l < LOG_LIMIT_MIN) l = LOG_LIMIT_MIN;
 						m_logLimit = l;
 					}
-					if (flvLogLevel != null) {
-						String s=flvLogLevel.ToString().Trim().ToLower();
+					if (logLevel != null) {
+						String s=logLevel.ToString().Trim().ToLower();
 						// Only the first letter decides the level, so "warn" and "warnings" both
 						// select WARNING. An empty value throws here and the earlier settings stay
 						// in force.

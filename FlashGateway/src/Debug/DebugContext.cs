@@ -189,7 +189,7 @@ namespace FlashGateway.Debug
 					ActionMessage msg = m_Context.ResponseMessage;
 					for (int i = 0; i < m_Bodies.Count; i++) 
 					{
-						NumderedEntry obj = (NumderedEntry) m_Bodies[i];
+						NumberedEntry obj = (NumberedEntry) m_Bodies[i];
 						msg.InsertBody(obj.Number + i, (MessageBody) obj.Object);
                     }
 				}
@@ -209,7 +209,7 @@ namespace FlashGateway.Debug
 			{
 				ArrayList args = new ArrayList();
 				args.Add(m_Events);
-				m_Bodies.Add(new NumderedEntry(m_Context.MessageIndex,
+				m_Bodies.Add(new NumberedEntry(m_Context.MessageIndex,
 					new MessageBody(m_ResponseURI + "/onDebugEvents", "", args)));
 				m_Events = new ArrayList();
 			}
@@ -251,12 +251,12 @@ namespace FlashGateway.Debug
 
 		private void checkForRecordSetBodies(ActionMessage inputMessage) 
 		{
-			bool badIdea = true;
+			bool allRecordSetCalls = true;
 			for (int i = 0; i < inputMessage.GetBodyCount(); i++) 
 			{
-				badIdea &= IsRecordSetCall(inputMessage.GetBody(i));
+				allRecordSetCalls &= IsRecordSetCall(inputMessage.GetBody(i));
 			}
-			if (badIdea && !m_Config.ShowRecordset()) 
+			if (allRecordSetCalls && !m_Config.ShowRecordset()) 
 			{
 				m_Debug = false;
 			}

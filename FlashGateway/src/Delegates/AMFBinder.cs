@@ -121,7 +121,7 @@ namespace FlashGateway.Delegates
 						return convertASObject((FlashGateway.IO.ASObject)value, myChangeType);
 					}
 					else if (value is System.Collections.ArrayList) {
-						return covertListToObjectArray((System.Collections.ArrayList)value);
+						return convertListToObjectArray((System.Collections.ArrayList)value);
 					}
 					else {
 						return System.Convert.ChangeType( value, myChangeType);
@@ -146,7 +146,7 @@ namespace FlashGateway.Delegates
 			return null;
 		}
 
-		private object[] covertListToObjectArray(System.Collections.ArrayList al) {
+		private object[] convertListToObjectArray(System.Collections.ArrayList al) {
 			object[] retval = null;
 			if (al != null) {
 				retval = al.ToArray();

@@ -2,12 +2,12 @@ namespace FlashGateway.Debug
 {
 	using System;
 
-	public class NumderedEntry 
+	public class NumberedEntry 
 	{
 		private int m_Number;
 		private Object m_Object;
 
-		public NumderedEntry(int entryNumber, Object obj)
+		public NumberedEntry(int entryNumber, Object obj)
 		{
 			m_Number = entryNumber;
 			m_Object = obj;
