@@ -35,45 +35,45 @@ namespace FlashGateway.Debug
 
 		public bool ShowTrace()
 		{
-			return Show("trace");
+			return Show(DebugConstants.TRACE_FLAG);
 		}
 
 		public bool ShowError()
 		{
-			return Show("error");
+			return Show(DebugConstants.ERROR_FLAG);
 		}
 
 		public bool ShowHttpHeaders()
 		{
-			return Show("httpheaders");
+			return Show(DebugConstants.HTTPHEADERS_FLAG);
 		}
 
 		public bool ShowAmf()
 		{
-			return Show("amf");
+			return Show(DebugConstants.AMF_FLAG);
 		}
 
 		public bool ShowAmfHeaders()
 		{
-			return Show("amfheaders");
+			return Show(DebugConstants.AMFHEADERS_FLAG);
 		}
 
 		public bool ShowRecordset()
 		{
-			return Show("recordset");
+			return Show(DebugConstants.RECORDSET_FLAG);
 		}
 
 		public int MaxEvents
 		{
 			get {
-				return GetInt(m_ConfigFlagMap, "m_maxevents", 25);
+				return GetInt(m_ConfigFlagMap, DebugConstants.MAX_EVENTS_NAME, DebugConstants.DEFAULT_MAX_EVENTS);
 			}
 		}
 
 		public int MaxArray
 		{
 			get {
-				return GetInt(m_ConfigFlagMap, "m_maxarray", 10);
+				return GetInt(m_ConfigFlagMap, DebugConstants.MAX_ARRAY_NAME, DebugConstants.DEFAULT_MAX_ARRAY);
 			}
 		}
 
@@ -83,7 +83,7 @@ namespace FlashGateway.Debug
 
 			if (map != null && showName != null) 
 			{
-				if (showName.Length == 0) showName = "m_debug";
+				if (showName.Length == 0) showName = DebugConstants.DEFAULT_FLAG;
 
 				int dot = showName.IndexOf(".");
 				if (dot == -1) {

@@ -130,7 +130,7 @@ namespace FlashGateway.Debug
 			IList headers = inputMessage.GetHeaders();
 			foreach (MessageHeader header in inputMessage.GetHeaders()) 
 			{
-				if (header != null && header.Name.Equals("amf_server_debug")) 
+				if (header != null && header.Name.Equals(DebugConstants.SERVERDEBUG_FLAG)) 
 				{
 					return header;
 				}
@@ -154,7 +154,7 @@ namespace FlashGateway.Debug
 			}
 			else
 			{
-				Error ("INVALID_HEADER");
+				Error (DebugConstants.ERROR_INVALIDHEADER);
 			} 
 		}
 
@@ -175,7 +175,7 @@ namespace FlashGateway.Debug
 			} 
 			else if (m_EventCount == MaxEvents + 1) 
 			{
-				m_Events.Add (new DebugInformation("OVER_EVENT_LIMIT"));
+				m_Events.Add (new DebugInformation(DebugConstants.MESSAGE_OVEREVENTLIMIT));
 			}
 		}
 
@@ -210,7 +210,7 @@ namespace FlashGateway.Debug
 				ArrayList args = new ArrayList();
 				args.Add(m_Events);
 				m_Bodies.Add(new NumberedEntry(m_Context.MessageIndex,
-					new MessageBody(m_ResponseURI + "/onDebugEvents", "", args)));
+					new MessageBody(m_ResponseURI + DebugConstants.RESPONSE_METHOD, "", args)));
 				m_Events = new ArrayList();
 			}
 		}
@@ -290,7 +290,7 @@ namespace FlashGateway.Debug
 				    catch (Exception e) 
 					{
 						Hashtable error = new Hashtable();
-						error["ERROR_CLEANING_OBJECT"] = e;
+						error[DebugConstants.ERROR_CLEANINGOBJECTS] = e;
 						result = error;
 					}
 					// This is to handle "loops" in the object graph: a dictionary, array or collection
@@ -306,29 +306,29 @@ namespace FlashGateway.Debug
 			ArrayList list = new ArrayList();
 			m_CleanReferences[values] = list;
 			for (int i=0;i<values.Length && i < MaxArray;i++) list.Add(CleanObject(values[i]));
-			if (values.Length > MaxArray) list.Add("OVER_ARRAY_LIMIT");
+			if (values.Length > MaxArray) list.Add(DebugConstants.MESSAGE_OVERARRAYLIMIT);
 			return list;
 		}
     
 		private Object CleanDataSource(ASObject ds) 
 		{
 			ASObject cinfo = new ASObject();
-			ASObject info = (ASObject) ds["serverInfo"];
-			cinfo["totalCount"] = info["totalCount"];
-			Object[] initialData = (Object[])info["initialData"];
+			ASObject info = (ASObject) ds[DebugConstants.SERVER_INFO];
+			cinfo[DebugConstants.TOTAL_COUNT] = info[DebugConstants.TOTAL_COUNT];
+			Object[] initialData = (Object[])info[DebugConstants.INITIAL_DATA];
 			if (initialData.Length > MaxArray) 
 			{
 				Object [] ints = new Object[(uint)MaxArray];
 				for (int i=0;i<ints.Length;i++) ints[i] = initialData[i];
 				initialData = ints;
 			}
-			cinfo["initialData"] = initialData;
-			cinfo["cursor"] = info["cursor"];
-			cinfo["serviceName"] = info["serviceName"];
-			cinfo["columnNames"] = info["columnNames"];
-			cinfo["version"] = 1;
+			cinfo[DebugConstants.INITIAL_DATA] = initialData;
+			cinfo[DebugConstants.CURSOR] = info[DebugConstants.CURSOR];
+			cinfo[DebugConstants.SERVICE_NAME] = info[DebugConstants.SERVICE_NAME];
+			cinfo[DebugConstants.COLUMN_NAMES] = info[DebugConstants.COLUMN_NAMES];
+			cinfo[DebugConstants.VERSION] = 1;
 			ASObject result = new ASObject();
-			result["serverInfo"] = cinfo;
+			result[DebugConstants.SERVER_INFO] = cinfo;
 			return result;
 		}
     
@@ -352,7 +352,7 @@ namespace FlashGateway.Debug
 				if (i > MaxArray) break;
 				list.Add(CleanObject(obj));
 			}
-			if (i > MaxArray) list.Add("OVER_ARRAY_LIMIT");
+			if (i > MaxArray) list.Add(DebugConstants.MESSAGE_OVERARRAYLIMIT);
 			return list;
 		}
 	}

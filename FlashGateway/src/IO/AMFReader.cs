@@ -40,50 +40,50 @@ namespace FlashGateway.IO
 			// The type marker is the AMF0 type byte; null and undefined both map to null. A typed
 			// object is read like a plain object and keeps its type name in ASType.
 			switch (type) {
-				case 0: // number
+				case DataConstants.kNumberType:
 					value = ReadDouble();
 					break;
-				case 1: // boolean
+				case DataConstants.kBooleanType:
 					value = ReadBoolean();
 					break;
-				case 2: // string
+				case DataConstants.kStringType:
 					value = ReadString();
 					break;
-				case 5: // null
+				case DataConstants.kNullType:
 					value = null;
 					break;
-				case 6: // undefined
+				case DataConstants.kUndefinedType:
 					value = null;
 					break;
-				case 12: // long string
+				case DataConstants.kLongStringType:
 					value = ReadLongString();
 					break;
-				case 10: // array
+				case DataConstants.kStrictArrayType:
 					value = ReadArrayValue();
 					break;
-				case 8: // mixed array
+				case DataConstants.kECMAArrayType:
 					value = ReadECMAArrayValue();
 					break;
-				case 3: // object
+				case DataConstants.kObjectType:
 					value = ReadObjectValue();
 					break;
-				case 11: // date
+				case DataConstants.kDateType:
 					value = ReadDateValue();
 					break;
-				case 16: // typed object
+				case DataConstants.kTypedObjectType:
 					string asType = ReadString();
 					ASObject aso = ReadObjectValue();
 					aso.ASType = asType;
 					value = aso;
 					break;
-				case 15: // xml
+				case DataConstants.kXMLObjectType:
 					value = ReadDocumentValue();
 					break;
-				case 13:
+				case DataConstants.kUnsupportedType:
 					throw new ApplicationException(resManager.GetString("UnsupportedType", Thread.CurrentThread.CurrentUICulture));
-				case 9: // object end
+				case DataConstants.kObjectEndType:
 					throw new ApplicationException(resManager.GetString("UnexpectedEnd", Thread.CurrentThread.CurrentUICulture));
-				case 14: // recordset
+				case DataConstants.kRecordsetType:
 					throw new ApplicationException(resManager.GetString("RecordsetDisallowed", Thread.CurrentThread.CurrentUICulture));
 				default:
 					throw new ApplicationException(string.Format(resManager.GetString("UnknownType", Thread.CurrentThread.CurrentUICulture), type));
@@ -275,10 +275,10 @@ namespace FlashGateway.IO
 			int type=999;
 			// The 9 that ends the array follows an empty name. The declared length is checked only
 			// for sign and is not used otherwise, and a repeated name makes Hashtable.Add throw.
-			while (type != 9) {
+			while (type != DataConstants.kObjectEndType) {
 				string name = ReadString();
 				type = BaseStream.ReadByte();
-				if (type != 9) {
+				if (type != DataConstants.kObjectEndType) {
 					object value = ReadObjectValue(type);
 					ht.Add(name,value);
 				}
@@ -308,7 +308,7 @@ namespace FlashGateway.IO
 			// The end marker 9 follows an empty property name, which is read before the type byte
 			// is checked.
 			for (int type = BaseStream.ReadByte();
-					type != 9; type = BaseStream.ReadByte()) {
+					type != DataConstants.kObjectEndType; type = BaseStream.ReadByte()) {
 
 				result.Add(propertyName, ReadObjectValue(type));
 				propertyName = ReadString();
