@@ -127,7 +127,6 @@ namespace FlashGateway.Debug
 		/// </returns>
 		private MessageHeader GetDebugHeader(ActionMessage inputMessage) 
 		{
-			IList headers = inputMessage.GetHeaders();
 			foreach (MessageHeader header in inputMessage.GetHeaders()) 
 			{
 				if (header != null && header.Name.Equals(DebugConstants.SERVERDEBUG_FLAG)) 
@@ -318,7 +317,7 @@ namespace FlashGateway.Debug
 			Object[] initialData = (Object[])info[DebugConstants.INITIAL_DATA];
 			if (initialData.Length > MaxArray) 
 			{
-				Object [] ints = new Object[(uint)MaxArray];
+				Object [] ints = new Object[MaxArray];
 				for (int i=0;i<ints.Length;i++) ints[i] = initialData[i];
 				initialData = ints;
 			}

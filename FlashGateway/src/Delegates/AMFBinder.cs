@@ -113,11 +113,10 @@ namespace FlashGateway.Delegates
 					return new NullType();
 				}
 				if (CanConvertFrom(value.GetType(), myChangeType)) {
-					Type ColType = Type.GetType("System.Collections.ICollection");
 					// An ASObject is turned into an instance of the target class unless the target
 					// can hold a collection, in which case it is passed to Convert.ChangeType
 					// unchanged.
-					if (value is FlashGateway.IO.ASObject && !myChangeType.IsAssignableFrom(ColType)) {
+					if (value is FlashGateway.IO.ASObject && !myChangeType.IsAssignableFrom(typeof(ICollection))) {
 						return convertASObject((FlashGateway.IO.ASObject)value, myChangeType);
 					}
 					else if (value is System.Collections.ArrayList) {
@@ -133,7 +132,7 @@ namespace FlashGateway.Delegates
 				// Only overflow is reported, for example a double of 300 aimed at a byte
 				// parameter; every other conversion failure is swallowed and becomes a null
 				// result.
-				if (e != null && e is System.OverflowException) {
+				if (e is System.OverflowException) {
 					ResourceManager resManager =
 						new ResourceManager("FlashGateway",
 						this.GetType().Assembly);
@@ -254,7 +253,7 @@ namespace FlashGateway.Delegates
 		private bool CanConvertFrom(Type type1, Type type2) 
 		{
 			// A null argument, carried as NullType, matches every parameter type.
-			if(type1.Equals(Type.GetType("FlashGateway.Delegates.NullType"))){
+			if(type1.Equals(typeof(NullType))){
 				return true;
 			}
 			if(type1.Equals(type2) || type2.IsAssignableFrom(type1)) {
@@ -295,13 +294,13 @@ namespace FlashGateway.Delegates
 			else 
 			{ 
 				//Check if ASObject is assignable to the other class type
-				if (type1.Equals(Type.GetType("FlashGateway.IO.ASObject")) 
-					&& !type2.IsAssignableFrom(Type.GetType("System.Collections.Hashtable"))
+				if (type1.Equals(typeof(FlashGateway.IO.ASObject)) 
+					&& !type2.IsAssignableFrom(typeof(Hashtable))
 					&& type2.IsClass) {
 					return true;
 				}
-				if (type1.Equals(Type.GetType("System.Collections.ArrayList"))
-						&& type2.IsArray && type2.Equals(Type.GetType("System.Object[]"))) { 
+				if (type1.Equals(typeof(ArrayList))
+						&& type2.IsArray && type2.Equals(typeof(Object[]))) { 
 					return true; 
 				}
 			}

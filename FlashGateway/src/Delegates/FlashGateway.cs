@@ -722,7 +722,7 @@ namespace FlashGateway.Delegates
 			{
 				String mypath = MapPath(action);
 
-				String fileOnDisk = action.HttpContext.Server.MapPath(mypath.ToString());
+				String fileOnDisk = action.HttpContext.Server.MapPath(mypath);
 
 				if(File.Exists(fileOnDisk))
 					found = true;
@@ -837,7 +837,7 @@ namespace FlashGateway.Delegates
 							if (obj!=null)
 								types[i] = obj.GetType();
 							else
-								types[i] = System.Type.GetType("FlashGateway.Delegates.NullType");
+								types[i] = typeof(NullType);
 							
 						}
 
@@ -904,7 +904,7 @@ namespace FlashGateway.Delegates
 					if (obj!=null)
 						types[i] = obj.GetType();
 					else
-						types[i] = System.Type.GetType("FlashGateway.Delegates.NullType");
+						types[i] = typeof(NullType);
 				}
 
 				String methodName = action.GetCurrentFunctionName();
@@ -921,14 +921,14 @@ namespace FlashGateway.Delegates
 					if (e!=null)
 					{
 						/* if the function and param doesn't match */
-						if (e.GetType().Equals(System.Type.GetType("System.NullReferenceException")))
+						if (e.GetType() == typeof(NullReferenceException))
 						{
 							System.Resources.ResourceManager resourceManager = new System.Resources.ResourceManager("FlashGateway",GetType().Assembly);
 							throw new ApplicationException(string.Format(resourceManager.GetString("NoSuchFunction",System.Threading.Thread.CurrentThread.CurrentUICulture),action.GetCurrentFunctionName()));
 						}
 
 						/* if a runtime (uncaught error) is thrown */
-						if (e.GetType().Equals(System.Type.GetType("System.Reflection.TargetInvocationException")))
+						if (e.GetType() == typeof(TargetInvocationException))
 						{
 							// expose the base expection in place of the exception
 							if (e.InnerException!=null)
@@ -990,9 +990,7 @@ namespace FlashGateway.Delegates
 				String path = selfCodeBase.Substring(0, selfCodeBase.LastIndexOf("/"));
 
 				String serviceURL = flashContext.GetCurrentServiceName();
-				Object wsName = m_serviceNameCache[serviceURL];
-
-				String serviceName = (String)wsName;
+				String serviceName = (String)m_serviceNameCache[serviceURL];
 				if (serviceName==null ||serviceName.Equals(System.String.Empty))
 				{
 					serviceName = getWSDLServiceName(getWSDL(serviceURL));
@@ -1093,7 +1091,7 @@ namespace FlashGateway.Delegates
 					if (obj!=null)
 						types[i] = obj.GetType();
 					else
-						types[i] = System.Type.GetType("FlashGateway.Delegates.NullType");
+						types[i] = typeof(NullType);
 				}
 
 				// use the Binders for AMF Type coercion
@@ -1111,7 +1109,7 @@ namespace FlashGateway.Delegates
 				if (e!=null)
 				{
 					/* if the function and param doesn't match */
-					if (e.GetType().Equals(System.Type.GetType("System.NullReferenceException")))
+					if (e.GetType() == typeof(NullReferenceException))
 					{
 
 							System.Resources.ResourceManager resourceManager = new System.Resources.ResourceManager("FlashGateway",GetType().Assembly);
@@ -1120,7 +1118,7 @@ namespace FlashGateway.Delegates
 					}
 
 					/* if a runtime (uncaught error) is thrown */
-					if (e.GetType().Equals(System.Type.GetType("System.Reflection.TargetInvocationException")))
+					if (e.GetType() == typeof(TargetInvocationException))
 					{
 						// expose the base expection in place of the exception
 						if (e.InnerException!=null)

@@ -223,7 +223,7 @@ namespace FlashGateway.IO
 						count += 2;
 						if (count > utflen)
 							throw new ApplicationException("UTFDataFormatException");
-						char2 = (byte)bytearr[count - 1];
+						char2 = bytearr[count - 1];
 						if ((char2 & 0xC0) != 0x80)
 							throw new ApplicationException("UTFDataFormatException");
 						sb.Append((char)(((c & 0x1F) << 6) |
@@ -233,8 +233,8 @@ namespace FlashGateway.IO
 						count += 3;
 						if (count > utflen)
 							throw new ApplicationException("UTFDataFormatException");
-						char2 = (byte)bytearr[count - 2];
-						char3 = (byte)bytearr[count - 1];
+						char2 = bytearr[count - 2];
+						char3 = bytearr[count - 1];
 						if (((char2 & 0xC0) != 0x80) || ((char3 & 0xC0) != 0x80))
 							throw new ApplicationException("UTFDataFormatException");
 						sb.Append((char)(((c & 0x0F) << 12) |
@@ -288,7 +288,7 @@ namespace FlashGateway.IO
 
 		private DateTime ReadDateValue() {
 			double date = ReadDouble();
-			long ticks = ((long) date);
+			long ticks = (long) date;
 			DateTime d = new DateTime(1970, 1, 1);
 			DateTime result = d.AddMilliseconds(ticks);
 			// The time-zone offset must still be consumed to stay aligned with the stream, but the
@@ -321,14 +321,12 @@ namespace FlashGateway.IO
 		/// </summary>
 		/// <returns>an XMLDocument of the AMF XMLDocument</returns>
 		public object ReadDocumentValue() {
-			object result=null;
 			string s = ReadLongString();
 			System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
 			// A null resolver keeps LoadXml from fetching external entities or DTDs.
 			doc.XmlResolver = null;
 			doc.LoadXml(s);
-			result = doc;
-			return result;
+			return doc;
 		}
 	}
 

@@ -186,17 +186,15 @@ namespace FlashGateway.IO
 					// are sent, as typed objects named by their full type name.
 					Type t = obj.GetType();
 
-					MemberInfo info = obj.GetType();
-
 					// We don't write as a Strongly Typed Object unless it is explicitly specified as
 					//		soap parsable, in which case we don't use properties, but instance variables
 					//		instead
 					
-					Object[] customSoapAttribs = info.GetCustomAttributes(
+					Object[] customSoapAttribs = t.GetCustomAttributes(
 						typeof(SoapTypeAttribute), false
 						);
 
-					Object[] customXmlAttribs =	info.GetCustomAttributes(
+					Object[] customXmlAttribs =	t.GetCustomAttributes(
 						typeof(XmlTypeAttribute), false
 						);
 					
@@ -300,11 +298,10 @@ namespace FlashGateway.IO
 		{
 			int length = str.Length;
 			uint utfLength = 0;
-			char [] data = new char[length];
+			char [] data = str.ToCharArray(0, length);
 			int c;
 			int count = 0;
 			
-			data = str.ToCharArray(0, length);
 			for (int i = 0; i < length; i++) 
 			{
 				c = data[i];
@@ -354,11 +351,10 @@ namespace FlashGateway.IO
 		{
 			int length = str.Length;
 			uint utfLength = 0;
-			char [] data = new char[length];
+			char [] data = str.ToCharArray(0, length);
 			int c;
 			int count = 0;
 			
-			data = str.ToCharArray(0, length);
 			for (int i = 0; i < length; i++) 
 			{
 				c = data[i];

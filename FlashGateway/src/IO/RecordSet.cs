@@ -22,7 +22,7 @@ namespace FlashGateway.IO
 				DataTableCollection c = ds.Tables;
 				if (c != null && c.Count > 0) {
 					Hashtable rsht = new Hashtable();
-					int tc = 0;;
+					int tc = 0;
 					foreach (DataTable t in c) {
 						if (t == null) continue;
 						string n = t.TableName;
