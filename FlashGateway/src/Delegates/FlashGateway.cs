@@ -214,17 +214,6 @@ namespace FlashGateway.Delegates
 	}
 }
 
-
-
-
-
-
-
-
-
-
-
-
 namespace FlashGateway.Delegates
 {
 	public class Decoder
